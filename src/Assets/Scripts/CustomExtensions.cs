@@ -1,0 +1,45 @@
+using Numba.Awaiting.Engine;
+using System.Collections;
+using System.Threading.Tasks;
+using UnityEngine;
+
+public static class Extensions
+{
+    public static ManualAwaiter GetAwaiter(this YieldInstruction instructuion)
+    {
+        return ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+    }
+
+    public static ManualAwaiter GetAwaiter(this CustomYieldInstruction instructuion)
+    {
+        return ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+    }
+    
+    public static ManualAwaiter GetAwaiter(this IEnumerator enumerator)
+    {
+        return ExtensionsHelper.GetAwaiterForEnumerator(enumerator);
+    }
+    
+    public static ManualAwaiter<AssetBundleRequest> GetAwaiter(this AssetBundleRequest request)
+    {
+        return ExtensionsHelper.GetAwaiterWithResultForInstuction(request);
+    }
+
+    public static async void CatchErrors(this Task task)
+    {
+        await task;
+    }
+
+    public static IEnumerator AsEnumerator(this Task task)
+    {
+        while (!task.IsCompleted)
+        {
+            yield return null;
+        }
+    }
+
+    public static Coroutine AsCoroutine(this Task task)
+    {
+        return RoutineHelper.Instance.StartCoroutine(task.AsEnumerator());
+    }
+}
