@@ -42,4 +42,11 @@ public static class Extensions
     {
         return RoutineHelper.Instance.StartCoroutine(task.AsEnumerator());
     }
+
+    public static void SetActive(this CanvasGroup canvasGroup, bool value)
+    {
+        canvasGroup.alpha = value ? 1f : 0f;
+        canvasGroup.interactable = value;
+        canvasGroup.blocksRaycasts = value;
+    }
 }
