@@ -152,7 +152,8 @@ public class Scene
         while (!quit)
         {
             PlayerLoop.RunFrame();
-            if (scene.Describe() != shown) Console.WriteLine(shown = scene.Describe());
+            string now = scene.Describe();
+            if (now != shown) Console.WriteLine(shown = now);
         }
     }
 }
