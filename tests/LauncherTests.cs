@@ -63,6 +63,14 @@ public class LauncherTests
 
         launcher.SignIn("ann@example.org", "wrong");
         Assert.EndsWith("Error: Wrong e-mail or password", launcher.Scene.Describe());
+
+        launcher.Register("ann@example.org");
+        foreach (string call in new[] { "fetchtoken/", "profile/", "exhibitions/" })
+        {
+            launcher.Broken = call;
+            launcher.SignIn("ann@example.org");
+            Assert.EndsWith("Error: No responce from the server", launcher.Scene.Describe());
+        }
     }
 
     [Fact]

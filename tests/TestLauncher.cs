@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using UnityEngine;
 using Xunit;
 
@@ -24,6 +25,8 @@ public sealed class TestLauncher : IDisposable
     public readonly WebApplication Api = CloudApi.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
     public readonly StringBuilder Logged = new StringBuilder();
     public Scene Scene;
+    /// <summary>The API call (path end) answered with a page that isn't JSON, as a proxy in the way would.</summary>
+    public string Broken;
 
     public TestLauncher()
     {
@@ -34,6 +37,7 @@ public sealed class TestLauncher : IDisposable
             File.WriteAllText(path, "#!/bin/sh\necho \"$@\" >> \"$0.log\"\n");
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
+        Api.Use((context, next) => Broken != null && context.Request.Path.Value.EndsWith(Broken) ? context.Response.WriteAsync("<html>Bad Gateway</html>") : next());
         Api.StartAsync().Wait();
         Directory.SetCurrentDirectory(Path.Combine(_folder, "Launcher"));
         Console.SetOut(_printed);

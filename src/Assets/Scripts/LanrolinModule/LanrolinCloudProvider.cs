@@ -158,6 +158,12 @@ public class LanrolinCloudProvider : MonoBehaviour
         string uri = $"{ApplicationBehaviour.CLOUD_API_LINK}profile/?access-token={_cloudApiAccesToken}";
 
         ProfileResponce result = await GetApiRequest<ProfileResponce>(uri);
+        if (result == null)
+        {
+            _errorMessage = "No responce from the server";
+            return false;
+        }
+
         if (result.status)
         {
             _userProfile = result.data;
@@ -178,6 +184,11 @@ public class LanrolinCloudProvider : MonoBehaviour
 
         string bookmarksUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitions/?access-token={_cloudApiAccesToken}";
         DemoUserExhibitionsResponce responce = await GetApiRequest<DemoUserExhibitionsResponce>(bookmarksUri);
+        if (responce == null)
+        {
+            _errorMessage = "No responce from the server";
+            return false;
+        }
 
         Stopwatch sw = new Stopwatch();
         sw.Start();
@@ -394,13 +405,25 @@ public class LanrolinCloudProvider : MonoBehaviour
         if (!string.IsNullOrEmpty(request.downloadHandler.error))
         {
             _errorMessage = request.downloadHandler.error;
+            request.Dispose();
             return null;
         }
 
         UnityEngine.Debug.Log(uri.Split('?')[0]);
 
-        T result = JsonConvert.DeserializeObject<T>(request.downloadHandler.text);
-        request.Dispose();
+        T result = null;
+        try
+        {
+            result = JsonConvert.DeserializeObject<T>(request.downloadHandler.text);
+        }
+        catch (Exception)
+        {
+            UnityEngine.Debug.LogError($"Error while parsing responce: \n {request.downloadHandler.text}");
+        }
+        finally
+        {
+            request.Dispose();
+        }
         return result;
     }
 }
