@@ -44,6 +44,7 @@ public class LauncherTests
         launcher.Register("ann@example.org");
         launcher.SignIn("ann@example.org", remember: true);
         Assert.StartsWith(AvatarPageLoaded, launcher.Scene.Describe());
+        Assert.DoesNotContain("password1", File.ReadAllText(Path.Combine(Application.persistentDataPath, "PlayerPrefs.json")));
         Assert.Equal(new[] { 2, 3, 1 }, ApplicationBehaviour.Instance.CloudProvider.AvaliableExhibitions.Select(e => e.Id));
 
         launcher.Restart();

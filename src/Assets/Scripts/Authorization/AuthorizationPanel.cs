@@ -12,15 +12,11 @@ public class AuthorizationPanel : MonoBehaviour
 
     public void Start()
     {
+        PlayerPrefs.DeleteKey("LanrolinKeyB");
         if (PlayerPrefs.HasKey("LanrolinRemember"))
         {
             if (PlayerPrefs.HasKey("LanrolinKeyA"))
                 _loginInput.text = PlayerPrefs.GetString("LanrolinKeyA");
-            else
-                return;
-
-            if (PlayerPrefs.HasKey("LanrolinKeyB"))
-                _passwordInput.text = PlayerPrefs.GetString("LanrolinKeyB");
             else
                 return;
 
@@ -59,7 +55,6 @@ public class AuthorizationPanel : MonoBehaviour
             PlayerPrefs.SetInt("LanrolinRemember", 1);
 
             PlayerPrefs.SetString("LanrolinKeyA", _loginInput.text);
-            PlayerPrefs.SetString("LanrolinKeyB", _passwordInput.text);
 
             PlayerPrefs.Save();
         }
