@@ -5,14 +5,14 @@ using UnityEngine;
 
 public static class Extensions
 {
-    public static ManualAwaiter GetAwaiter(this YieldInstruction instructuion)
+    public static ManualAwaiter GetAwaiter(this YieldInstruction instruction)
     {
-        return ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+        return ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
 
-    public static ManualAwaiter GetAwaiter(this CustomYieldInstruction instructuion)
+    public static ManualAwaiter GetAwaiter(this CustomYieldInstruction instruction)
     {
-        return ExtensionsHelper.GetAwaiterForInstuction(instructuion);
+        return ExtensionsHelper.GetAwaiterForInstuction(instruction);
     }
     
     public static ManualAwaiter GetAwaiter(this IEnumerator enumerator)

@@ -67,16 +67,16 @@ public class LanrolinCloudProvider : MonoBehaviour
         return (result.status, result.message);
     }
 
-    public async Task<(bool, string)> TryAuthorizationAsGuestPOST (string firstName, string lastNme)
+    public async Task<(bool, string)> TryAuthorizationAsGuestPOST (string firstName, string lastName)
     {
         _errorMessage = string.Empty;
 
-        WWWForm goestTokenForm = new WWWForm();
-        goestTokenForm.AddField("first_name", firstName);
-        goestTokenForm.AddField("last_name", lastNme);
+        WWWForm guestTokenForm = new WWWForm();
+        guestTokenForm.AddField("first_name", firstName);
+        guestTokenForm.AddField("last_name", lastName);
 
         string guestTokenUri = ApplicationBehaviour.CLOUD_API_LINK + "fetchguesttoken/";
-        AuthorizationResponce result = await PostApiRequest<AuthorizationResponce>(guestTokenUri, goestTokenForm);
+        AuthorizationResponce result = await PostApiRequest<AuthorizationResponce>(guestTokenUri, guestTokenForm);
 
         if (result == null)
         {
@@ -276,7 +276,7 @@ public class LanrolinCloudProvider : MonoBehaviour
     }
 
 
-    public async Task<(ExhibitionInviteData, string)> TryGetEhxibitionInviteByHash (string hash)
+    public async Task<(ExhibitionInviteData, string)> TryGetExhibitionInviteByHash (string hash)
     {
         string exhibitionListUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabyhash/?access-token={_cloudApiAccesToken}&link_hash={hash}";
         InviteByHashResponce responce = await GetApiRequest<InviteByHashResponce>(exhibitionListUri);

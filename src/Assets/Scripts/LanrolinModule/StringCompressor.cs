@@ -20,7 +20,7 @@ public static class StringCompressor
         }
     }
 
-    public static string CompresssMD5(string text)
+    public static string CompressMD5(string text)
     {
         using (MD5 md5 = MD5.Create())
         {

@@ -56,7 +56,7 @@ public class UserProfile
 
     public void Initialize(string localUserUniqKey)
     {
-        CommunicationId = StringCompressor.CompresssMD5(localUserUniqKey);
+        CommunicationId = StringCompressor.CompressMD5(localUserUniqKey);
     }
 
     public string SerializeForOtherVisitors()

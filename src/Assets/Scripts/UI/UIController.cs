@@ -46,7 +46,7 @@ public class UIController : MonoBehaviour
         }
 
         LanrolinCloudProvider cloudProvider = ApplicationBehaviour.Instance.CloudProvider;
-        (ExhibitionInviteData invite, string message) = await cloudProvider.TryGetEhxibitionInviteByHash(eventHash);
+        (ExhibitionInviteData invite, string message) = await cloudProvider.TryGetExhibitionInviteByHash(eventHash);
         ExhibitionData exhibition = null;
         if (invite != null)
         {
