@@ -182,8 +182,8 @@ public class LanrolinCloudProvider : MonoBehaviour
     {
         _avaliableExhibitions.Clear();
 
-        string bookmarksUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitions/?access-token={_cloudApiAccesToken}";
-        DemoUserExhibitionsResponce responce = await GetApiRequest<DemoUserExhibitionsResponce>(bookmarksUri);
+        string exhibitionsUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitions/?access-token={_cloudApiAccesToken}";
+        DemoUserExhibitionsResponce responce = await GetApiRequest<DemoUserExhibitionsResponce>(exhibitionsUri);
         if (responce == null)
         {
             _errorMessage = "No responce from the server";
@@ -251,8 +251,8 @@ public class LanrolinCloudProvider : MonoBehaviour
 
     public async Task<(ExhibitionData, string)> TryInviteToExhibitionByCode (string code)
     {
-        string exhibitionListUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabycode/?access-token={_cloudApiAccesToken}&code={code}";
-        ExhibitionInfoResponce responce = await GetApiRequest<ExhibitionInfoResponce>(exhibitionListUri);
+        string exhibitionByCodeUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabycode/?access-token={_cloudApiAccesToken}&code={code}";
+        ExhibitionInfoResponce responce = await GetApiRequest<ExhibitionInfoResponce>(exhibitionByCodeUri);
         if (responce != null)
         {
             if (responce.status)
@@ -278,8 +278,8 @@ public class LanrolinCloudProvider : MonoBehaviour
 
     public async Task<(ExhibitionInviteData, string)> TryGetExhibitionInviteByHash (string hash)
     {
-        string exhibitionListUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabyhash/?access-token={_cloudApiAccesToken}&link_hash={hash}";
-        InviteByHashResponce responce = await GetApiRequest<InviteByHashResponce>(exhibitionListUri);
+        string inviteByHashUri = $"{ApplicationBehaviour.CLOUD_API_LINK}exhibitiondatabyhash/?access-token={_cloudApiAccesToken}&link_hash={hash}";
+        InviteByHashResponce responce = await GetApiRequest<InviteByHashResponce>(inviteByHashUri);
         if (responce != null)
         {
             if (responce.status)
@@ -322,20 +322,20 @@ public class LanrolinCloudProvider : MonoBehaviour
 
     public async void Metric_ExhibitionEnter(int exhibitionID)
     {
-        WWWForm updateForm = new WWWForm();
-        updateForm.AddField("id", exhibitionID);
+        WWWForm metricForm = new WWWForm();
+        metricForm.AddField("id", exhibitionID);
 
-        string updateAvatarUri = $"{ApplicationBehaviour.CLOUD_API_LINK}visit/?access-token={_cloudApiAccesToken}";
-        await PostApiRequest(updateAvatarUri, updateForm);
+        string visitUri = $"{ApplicationBehaviour.CLOUD_API_LINK}visit/?access-token={_cloudApiAccesToken}";
+        await PostApiRequest(visitUri, metricForm);
     }
 
     public async void Metric_ExhibitionExit(int exhibitionID)
     {
-        WWWForm updateForm = new WWWForm();
-        updateForm.AddField("id", exhibitionID);
+        WWWForm metricForm = new WWWForm();
+        metricForm.AddField("id", exhibitionID);
 
-        string updateAvatarUri = $"{ApplicationBehaviour.CLOUD_API_LINK}leave/?access-token={_cloudApiAccesToken}";
-        await PostApiRequest(updateAvatarUri, updateForm);
+        string leaveUri = $"{ApplicationBehaviour.CLOUD_API_LINK}leave/?access-token={_cloudApiAccesToken}";
+        await PostApiRequest(leaveUri, metricForm);
     }
 
     public UnityWebRequest ConfigureGetRequestHTTPS(string uri)
