@@ -196,8 +196,7 @@ public class LanrolinCloudProvider : MonoBehaviour
         if (responce.status)
         { 
             int count = responce.data.Count;
-            Task[] tasks = new Task[responce.data.Count];
-            for (int i = 0; i < tasks.Length; i++)
+            for (int i = 0; i < responce.data.Count; i++)
             {
                 TryGetExhibitionInfo(responce.data[i], () => count--);
             }

@@ -33,12 +33,12 @@ public class RegistrationPanel : MonoBehaviour
             return;
         }
 
-        Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(true);
+        ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
 
-        (bool, string) registrationResult = await Singleton<ApplicationBehaviour>.Instance.CloudProvider.
+        (bool, string) registrationResult = await ApplicationBehaviour.Instance.CloudProvider.
             RegisterNewUser(_loginInput.text, _passwordInput.text, _firstNameInput.text, _lastNameInput.text);
 
-        Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(false);
+        ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(false);
 
         if (registrationResult.Item1)
         {
@@ -46,7 +46,7 @@ public class RegistrationPanel : MonoBehaviour
         }
         else
         {
-            Singleton<ApplicationBehaviour>.Instance.UI.Allert.ShowAllert(registrationResult.Item2);
+            ApplicationBehaviour.Instance.UI.Allert.ShowAllert(registrationResult.Item2);
         }
     }
 

@@ -30,13 +30,13 @@ public class SelectAvatarPageBehaviour : TabContent
         }
         else
         {
-            Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(true);
+            ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
 
             _avatarSelectScene.Initialize(
-            Singleton<ApplicationBehaviour>.Instance.CloudProvider.LocalUserProfile.avatar_data,
+            ApplicationBehaviour.Instance.CloudProvider.LocalUserProfile.avatar_data,
             () =>
             {
-                Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(false);
+                ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(false);
                 _isAvatarsLoaded = true;
             });
         }
@@ -51,15 +51,15 @@ public class SelectAvatarPageBehaviour : TabContent
 
     public void OnAvatarChanged(string avatarUrl)
     {
-        Singleton<ApplicationBehaviour>.Instance.CloudProvider.LocalUserProfile.avatar_data = avatarUrl;
-        Singleton<ApplicationBehaviour>.Instance.CloudProvider.UpdateAvatar(avatarUrl);
+        ApplicationBehaviour.Instance.CloudProvider.LocalUserProfile.avatar_data = avatarUrl;
+        ApplicationBehaviour.Instance.CloudProvider.UpdateAvatar(avatarUrl);
 
-        Singleton<ApplicationBehaviour>.Instance.UI.OpenMainMenu(false);
+        ApplicationBehaviour.Instance.UI.OpenMainMenu(false);
     }
 
     public void OnCreateCustomAvatar()
     {
-        Singleton<ApplicationBehaviour>.Instance.UI.SetActiveAwaiterWindow(true);
+        ApplicationBehaviour.Instance.UI.SetActiveAwaiterWindow(true);
 
         _refreshButton.SetActive(true);
         _createCustomAvatarButton.SetActive(false);
@@ -69,7 +69,7 @@ public class SelectAvatarPageBehaviour : TabContent
 
     public async void OnRefreshButtonClick()
     {
-        await Singleton<ApplicationBehaviour>.Instance.CloudProvider.RefreshProfile();
+        await ApplicationBehaviour.Instance.CloudProvider.RefreshProfile();
 
         _isAvatarsLoaded = false;
         Activate();
